@@ -1,0 +1,26 @@
+using System.Data;
+using System.Data.Common;
+using System.Data.SqlClient;
+using Melradex.Shared.DataConnection.Providers;
+
+namespace Melradex.Shared.DataConnection
+{
+    /// <summary>
+    /// Interface for executing sql commands.
+    /// </summary>
+    public interface ISqlCommands
+    {
+        /// <summary>
+        /// Commands run over the implementing worker's current connection.
+        /// </summary>
+        int InsertOrUpdate(string sql);
+        DataTable Query(string sql);
+        object Scalar(string sql);
+        int RunStoredProcedure(StoredProcedureNames name, params StoredProcedureParameter[] parameters);
+        long GetNextID(ref string sErr);
+        /// <summary>
+        /// totalLock is the count of extra ids reserved past the returned one.
+        /// </summary>
+        long GetNextID(ref string sErr, int totalLock);
+    }
+}
