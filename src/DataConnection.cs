@@ -31,7 +31,9 @@ namespace Melradex.Shared.DataConnection
         /// </summary>
         ODBC = 0x04,
 
-        ORA11 = 0x08
+        ORA11 = 0x08,
+
+        ORA12 = 0x10
     }
 
     /// <summary>
@@ -73,7 +75,7 @@ namespace Melradex.Shared.DataConnection
     /// <summary>
     /// Used to work with database using non-transaction based connection.
     /// </summary>
-    internal interface ISqlCommands
+    public partial interface ISqlCommands
     {
         #region Properties
 
@@ -82,8 +84,6 @@ namespace Melradex.Shared.DataConnection
         /// </summary>
         /// <value><c>true</c> if this instance is connected; otherwise, <c>false</c>.</value>
         bool Connected { get; }
-
-        int InsertOrUpdate(string sql);
 
         /// <summary>
         /// Queries the specified SQL.
@@ -111,7 +111,6 @@ namespace Melradex.Shared.DataConnection
         /// Gets the next ID.
         /// </summary>
         long GetNextID(ref string sErr);
-        long GetNextID(ref string sErr, int totalLock);
         /// <summary>
         /// Gets the last error.
         /// </summary>
@@ -122,7 +121,7 @@ namespace Melradex.Shared.DataConnection
     /// <summary>
     /// Use for database transaction.
     /// </summary>
-    internal interface ITransactionSqlCommands
+    public partial interface ITransactionSqlCommands
     {
         #region Properties
 
@@ -137,6 +136,7 @@ namespace Melradex.Shared.DataConnection
 
         /// <summary>
         /// Begins the transaction.
+        /// Starting a transaction disposes any earlier one.
         /// </summary>
         void BeginTransaction();
 

@@ -8,16 +8,12 @@ namespace Melradex.Shared.DataConnection
     /// <summary>
     /// Interface for executing sql commands.
     /// </summary>
-    public interface ISqlCommands
+    public partial interface ISqlCommands
     {
         /// <summary>
         /// Commands run over the implementing worker's current connection.
         /// </summary>
         int InsertOrUpdate(string sql);
-        DataTable Query(string sql);
-        object Scalar(string sql);
-        int RunStoredProcedure(StoredProcedureNames name, params StoredProcedureParameter[] parameters);
-        long GetNextID(ref string sErr);
         /// <summary>
         /// totalLock is the count of extra ids reserved past the returned one.
         /// </summary>

@@ -6,13 +6,7 @@ namespace Melradex.Shared.DataConnection
     /// <summary>
     /// Interface for executing sql commands within a transaction.
     /// </summary>
-    public interface ITransactionSqlCommands
+    public partial interface ITransactionSqlCommands
     {
-        /// <summary>
-        /// Starting a transaction disposes any earlier one.
-        /// </summary>
-        void BeginTransaction();
-        void Commit();
-        void Rollback();
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Reflection;
-using Oracle.DataAccess.Client;
+using Oracle.ManagedDataAccess.Client;
 using Melradex.Shared.DataConnection.DynamicDllBinding;
 using Melradex.Shared.Log;
 using Melradex.Shared.MelradexException;
