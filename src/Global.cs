@@ -15,17 +15,17 @@ namespace Melradex.Shared.DataConnection
         public Dictionary<string, DatabaseType> GetDatabaseTypeDictionary()
         {
             // Keys are upper case and the lookup is case-sensitive, so callers must upper-case the
-            // name first. Several spellings map to one type; "11GR2" maps to ORA12, not ORA11.
+            // name first. Several spellings map to one type.
             Dictionary<string, DatabaseType> sDatabaseType = new Dictionary<string, DatabaseType>
             {
                 { "SQLSERVER", DatabaseType.MSS},
-                { "SQAL SERVER", DatabaseType.MSS},
+                { "SQL SERVER", DatabaseType.MSS},
                 { "MSSQLSERVER", DatabaseType.MSS},
                 { "MICROSOFT SQL SERVER", DatabaseType.MSS},
                 { "ODBCSQLSERVER", DatabaseType.ODBC},
                 { "ORACLE", DatabaseType.ORACLE},
                 { "11G", DatabaseType.ORA11},
-                { "11GR2", DatabaseType.ORA12},
+                { "11GR2", DatabaseType.ORA11},
                 { "12C", DatabaseType.ORA12},
                 { "12CR1", DatabaseType.ORA12},
                 { "12CR2", DatabaseType.ORA12}

@@ -262,9 +262,10 @@ namespace Melradex.Shared.DataConnection
         {
             if (GetNextIdconnection != null)
             {
-                // Unlike the single-id overload this call takes no lock, so it can run alongside
-                // other commands on the shared executer.
-                return database.GetNextId(GetNextIdconnection, ref sErr, totalLock);
+                lock (padLock)
+                {
+                    return database.GetNextId(GetNextIdconnection, ref sErr, totalLock);
+                }
             }
             else
             {

@@ -146,8 +146,8 @@ namespace Melradex.Shared.DataConnection
 
                     if (dataSet.Tables.Count > 0)
                     {
-                        // The table is not removed from the DataSet, unlike in SqlExecuter.
                         queryTable = dataSet.Tables[0];
+                        dataSet.Tables.Remove(queryTable);
                     }
                 }
 
@@ -247,9 +247,8 @@ namespace Melradex.Shared.DataConnection
         public DbDataReader StreamQuery(string sql)
         {
             DbDataReader sReader;
-            // Built without Transaction, so on a connection with an open transaction the provider
-            // may refuse it. The caller owns the reader.
-            using (var selectCommand = database.CreateCommand(sql, Connection))
+            // The caller owns the reader.
+            using (var selectCommand = database.CreateCommand(sql, Connection, Transaction))
             {
                 sReader = selectCommand.ExecuteReader() as DbDataReader;
             }

@@ -51,7 +51,7 @@ namespace Melradex.Shared.DataConnection.Providers
                     }
                 }
 
-                var madsSB = new StringBuilder("LOAD TABLE object_registry (");
+                var madsSB = new StringBuilder("LOAD TABLE " + tableName + " (");
 
                 foreach (DataColumn col in table.Columns)
                 {

@@ -228,7 +228,7 @@ namespace Melradex.Shared.DataConnection.Providers
         public override long GetNextId(IDbConnection connection, ref string sErr, int totalLock)
         {
             string sql = string.Empty;
-            if (totalLock > 1)
+            if (totalLock > 0)
             {
                 sql = "ALTER SEQUENCE SEQ_NEXT_ID INCREMENT BY " + (totalLock + 1);
                 using (var command = CreateCommand(sql, connection))
@@ -253,7 +253,7 @@ namespace Melradex.Shared.DataConnection.Providers
                 }
             }
 
-            if (totalLock > 1)
+            if (totalLock > 0)
             {
                 sql = "ALTER SEQUENCE SEQ_NEXT_ID INCREMENT BY 1";
                 using (var command = CreateCommand(sql, connection))
