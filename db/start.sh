@@ -19,7 +19,9 @@ if [ ! -f "$PG_DATA/PG_VERSION" ]; then
     chown postgres: "$PG_DATA"
     as_postgres "'$pgbin/initdb' -D '$PG_DATA' -U postgres --auth-local=peer --auth-host=scram-sha-256" >/dev/null
 fi
-if ! as_postgres "'$pgbin/pg_ctl' -D '$PG_DATA' status" >/dev/null; then
+if ! "$pgbin/pg_isready" -q -h "$PG_DATA" -p "$PG_PORT"; then
+    # A server that was killed leaves its lock files, and their process id may still be taken.
+    rm -f "$PG_DATA/postmaster.pid" "$PG_DATA/.s.PGSQL.$PG_PORT.lock"
     as_postgres "'$pgbin/pg_ctl' -D '$PG_DATA' -l '$PG_DATA/server.log' -w start \
         -o \"-p $PG_PORT -k '$PG_DATA' -c listen_addresses=localhost\"" >/dev/null
 fi
