@@ -1,6 +1,12 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Data.Odbc;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Melradex.Shared.DataConnection.Providers;
 using Xunit;
 
 namespace Melradex.Shared.DataConnection.Tests
@@ -136,6 +142,47 @@ namespace Melradex.Shared.DataConnection.Tests
             Assert.Null(executer.GetNextIdconnection);
             Assert.NotEqual(ConnectionState.Open, nextId.State);
             Assert.Throws<Exception>(() => executer.GetNextID(ref error));
+        }
+
+        private static DataTable Projects(params int[] ids)
+        {
+            var table = new DataTable("PROJECT");
+            table.Columns.Add("PROJ_ID", typeof(long));
+            table.Columns.Add("PROJ_LOG_NAME", typeof(string));
+            foreach (int id in ids)
+            {
+                table.Rows.Add(id, "pump " + id);
+            }
+            return table;
+        }
+
+        [Fact]
+        public void BulkInsert_inserts_row_by_row_when_the_file_cannot_be_made_and_throws_what_fails()
+        {
+            SqlExecuter executer = TestDatabase.Connect();
+            string temp = Environment.GetEnvironmentVariable("TEMP");
+            string full = Path.Combine(Path.GetTempPath(), "full");
+            try
+            {
+                Environment.SetEnvironmentVariable("TEMP", "/no/such/folder");
+                executer.BulkInsert(Projects(), Projects(900, 901).CreateDataReader());
+                Assert.Equal(2L, Convert.ToInt64(executer.Scalar("SELECT COUNT(*) FROM PROJECT WHERE PROJ_ID IN (900, 901)")));
+                Assert.Throws<OdbcException>(() => executer.BulkInsert(Projects(), Projects(902, 900).CreateDataReader()));
+
+                // PostgreSQL does not know LOAD TABLE.
+                Environment.SetEnvironmentVariable("TEMP", Path.GetTempPath());
+                Assert.Throws<OdbcException>(() => executer.BulkInsert(Projects(), Projects(903).CreateDataReader()));
+
+                // A disk that fills up after rows were read.
+                Environment.SetEnvironmentVariable("TEMP", full);
+                File.CreateSymbolicLink(full + "\\PROJECT.bin", "/dev/full");
+                Assert.Throws<IOException>(() => executer.BulkInsert(Projects(), Projects(Enumerable.Range(1000, 500).ToArray()).CreateDataReader()));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TEMP", temp);
+                File.Delete(full + "\\PROJECT.bin");
+            }
         }
     }
 }

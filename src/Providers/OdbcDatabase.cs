@@ -17,17 +17,18 @@ namespace Melradex.Shared.DataConnection.Providers
 
         public override void BulkInsert(IDbConnection connection, DataTable table, string tableName, IDataReader reader)
         {
+            string path = Environment.GetEnvironmentVariable("TEMP") + "\\" + tableName + ".bin";
+            // Rows read from the forward-only reader cannot be read again by the row-by-row insert.
+            bool rowsRead = false;
             try
             {
-
-                string path = Environment.GetEnvironmentVariable("TEMP") + "\\" + tableName + ".bin";
-
                 using (FileStream fsTarget = File.Create(path))
                 {
                     using (StreamWriter sw = new StreamWriter(fsTarget))
                     {
                         while (reader.Read())
                         {
+                            rowsRead = true;
                             StringBuilder sb = new StringBuilder();
                             foreach (var col in table.Columns)
                             {
@@ -75,17 +76,20 @@ namespace Melradex.Shared.DataConnection.Providers
                         throw new Exception("Cannot insert");
                     }
                 }
-                if (File.Exists(path))
-                    File.Delete(path);
-
             }
-            catch (IOException)
+            catch (IOException) when (!rowsRead)
             {
                 InsertSelectBySelect(connection, table, tableName, reader);
             }
             catch (Exception ex)
             {
                 MELRADEXLogger.LogException("bulk", ex);
+                throw;
+            }
+            finally
+            {
+                if (File.Exists(path))
+                    File.Delete(path);
             }
         }
 
@@ -118,7 +122,7 @@ namespace Melradex.Shared.DataConnection.Providers
 
                         for (int i = 0; i < table.Columns.Count; i++)
                         {
-                            sql.Append(string.Format(":p{0}", i));
+                            sql.Append("?");
                             sql.Append(" ,");
                         }
                         sql.Remove(sql.Length - 1, 1);
@@ -159,6 +163,7 @@ namespace Melradex.Shared.DataConnection.Providers
             catch (Exception ex)
             {
                 MELRADEXLogger.LogException("bulk", ex);
+                throw;
             }
         }
 
