@@ -102,6 +102,51 @@ namespace Melradex.Shared.DataConnection.Tests
         }
 
         [Fact]
+        public void Sessions_that_reserve_ids_at_once_never_get_the_same_id()
+        {
+            SqlExecuter executer = TestDatabase.Connect();
+            Database database = new DatabaseFactory().CreateDatabase(TestDatabase.Info());
+            Func<int, Task<long[]>> reserve = totalLock => Task.Run(() =>
+            {
+                using (IDbConnection connection = database.CreateOpenConnection())
+                {
+                    string error = string.Empty;
+                    long first = totalLock == 0 ? database.GetNextId(connection, ref error) : database.GetNextId(connection, ref error, totalLock);
+                    return Enumerable.Range(0, totalLock + 1).Select(i => first + i).ToArray();
+                }
+            });
+
+            Task<long[]>[] reservations;
+            using (IDbConnection holder = database.CreateOpenConnection())
+            using (IDbTransaction hold = holder.BeginTransaction())
+            {
+                // Both sessions wait on the row that another session holds, then run at once.
+                using (IDbCommand update = database.CreateCommand("UPDATE SEQ_NEXT_ID SET NEXT_ID = NEXT_ID", holder, hold))
+                {
+                    update.ExecuteNonQuery();
+                }
+                reservations = new[] { reserve(0), reserve(4) };
+                for (int i = 0; i < 100 && Convert.ToInt32(executer.Scalar("SELECT COUNT(*) FROM pg_stat_activity WHERE wait_event_type = 'Lock'")) < 2; i++)
+                {
+                    Thread.Sleep(50);
+                }
+                hold.Rollback();
+            }
+
+            try
+            {
+                Task.WaitAll(reservations);
+            }
+            catch (AggregateException)
+            {
+                // A session that could not reserve without a clash throws.
+            }
+            long[] ids = reservations.Where(t => t.IsCompletedSuccessfully).SelectMany(t => t.Result).ToArray();
+            Assert.NotEmpty(ids);
+            Assert.Equal(ids.Length, ids.Distinct().Count());
+        }
+
+        [Fact]
         public void Next_ids_throw_when_the_project_has_no_next_id_login()
         {
             SqlExecuter executer = TestDatabase.Connect();

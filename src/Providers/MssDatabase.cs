@@ -230,24 +230,31 @@ namespace Melradex.Shared.DataConnection.Providers
             // The subquery assumes SEQ_NEXT_ID holds one row; more rows make it fail.
             string _updateQuery = "update SEQ_NEXT_ID set NEXT_ID = (select NEXT_ID from SEQ_NEXT_ID)+1";
 
-            using (IDbCommand _updateCommand = CreateCommand(_updateQuery, connection))
+            // One serializable transaction: a session reserving at the same time fails instead of
+            // reading the same value.
+            using (var transaction = connection.BeginTransaction(IsolationLevel.Serializable))
             {
-                int success = _updateCommand.ExecuteNonQuery();
-                // No row updated means an empty sequence table, shown to the caller as id 0.
-                if (success == 0)
+                using (IDbCommand _updateCommand = CreateCommand(_updateQuery, connection, transaction))
                 {
-                    return success;
+                    int success = _updateCommand.ExecuteNonQuery();
+                    // No row updated means an empty sequence table, shown to the caller as id 0.
+                    if (success == 0)
+                    {
+                        return success;
+                    }
                 }
-            }
 
-            using (IDbCommand _selectCommand = CreateCommand(_selectQuery, connection))
-            {
-                IDataReader _dr = _selectCommand.ExecuteReader();
-                if ((_dr != null) && (_dr.Read() == true))
+                using (IDbCommand _selectCommand = CreateCommand(_selectQuery, connection, transaction))
                 {
-                    _NextID = Convert.ToInt64(_dr[0]);
-                    _dr.Dispose();
+                    IDataReader _dr = _selectCommand.ExecuteReader();
+                    if ((_dr != null) && (_dr.Read() == true))
+                    {
+                        _NextID = Convert.ToInt64(_dr[0]);
+                        _dr.Dispose();
+                    }
                 }
+
+                transaction.Commit();
             }
 
             return _NextID;
@@ -260,25 +267,32 @@ namespace Melradex.Shared.DataConnection.Providers
             // Adds totalLock + 1; with NEXT_ID 100 and totalLock 4 it becomes 105.
             string _updateQuery = "update SEQ_NEXT_ID set NEXT_ID = (select NEXT_ID from SEQ_NEXT_ID)+1 + " + totalLock.ToString();
 
-            using (IDbCommand _updateCommand = CreateCommand(_updateQuery, connection))
+            // One serializable transaction: a session reserving at the same time fails instead of
+            // reading the same value.
+            using (var transaction = connection.BeginTransaction(IsolationLevel.Serializable))
             {
-                int success = _updateCommand.ExecuteNonQuery();
-                if (success == 0)
+                using (IDbCommand _updateCommand = CreateCommand(_updateQuery, connection, transaction))
                 {
-                    return success;
+                    int success = _updateCommand.ExecuteNonQuery();
+                    if (success == 0)
+                    {
+                        return success;
+                    }
                 }
-            }
 
-            using (IDbCommand _selectCommand = CreateCommand(_selectQuery, connection))
-            {
-                IDataReader _dr = _selectCommand.ExecuteReader();
-                if ((_dr != null) && (_dr.Read() == true))
+                using (IDbCommand _selectCommand = CreateCommand(_selectQuery, connection, transaction))
                 {
-                    // Subtracting totalLock gives the first reserved id: 105 - 4 = 101, so 101 to
-                    // 105 belong to the caller.
-                    _NextID = Convert.ToInt64(_dr[0]) - totalLock;
-                    _dr.Dispose();
+                    IDataReader _dr = _selectCommand.ExecuteReader();
+                    if ((_dr != null) && (_dr.Read() == true))
+                    {
+                        // Subtracting totalLock gives the first reserved id: 105 - 4 = 101, so 101 to
+                        // 105 belong to the caller.
+                        _NextID = Convert.ToInt64(_dr[0]) - totalLock;
+                        _dr.Dispose();
+                    }
                 }
+
+                transaction.Commit();
             }
 
             return _NextID;

@@ -304,21 +304,28 @@ namespace Melradex.Shared.DataConnection.Providers
             var sqlSelect = "SELECT NEXT_ID FROM SEQ_NEXT_ID";
             var sqlUpdate = "update SEQ_NEXT_ID set NEXT_ID = (select NEXT_ID from SEQ_NEXT_ID)+1";
 
-            using (var command = CreateCommand(sqlUpdate, connection))
+            // One serializable transaction: a session reserving at the same time fails instead of
+            // reading the same value.
+            using (var transaction = connection.BeginTransaction(IsolationLevel.Serializable))
             {
-                int affected = command.ExecuteNonQuery();
-                if (affected == 0)
-                    return affected;
-            }
-
-            using (var command = CreateCommand(sqlSelect, connection))
-            {
-                var reader = command.ExecuteReader();
-                if (reader != null && reader.Read())
+                using (var command = CreateCommand(sqlUpdate, connection, transaction))
                 {
-                    retId = Convert.ToInt64(reader[0]);
-                    reader.Dispose();
+                    int affected = command.ExecuteNonQuery();
+                    if (affected == 0)
+                        return affected;
                 }
+
+                using (var command = CreateCommand(sqlSelect, connection, transaction))
+                {
+                    var reader = command.ExecuteReader();
+                    if (reader != null && reader.Read())
+                    {
+                        retId = Convert.ToInt64(reader[0]);
+                        reader.Dispose();
+                    }
+                }
+
+                transaction.Commit();
             }
             return retId;
         }
@@ -328,21 +335,28 @@ namespace Melradex.Shared.DataConnection.Providers
             var sqlSelect = "SELECT NEXT_ID FROM SEQ_NEXT_ID";
             var sqlUpdate = "update SEQ_NEXT_ID set NEXT_ID = (select NEXT_ID from SEQ_NEXT_ID)+1 + " + totalLock.ToString();
 
-            using (var command = CreateCommand(sqlUpdate, connection))
+            // One serializable transaction: a session reserving at the same time fails instead of
+            // reading the same value.
+            using (var transaction = connection.BeginTransaction(IsolationLevel.Serializable))
             {
-                int affected = command.ExecuteNonQuery();
-                if (affected == 0)
-                    return affected;
-            }
-
-            using (var command = CreateCommand(sqlSelect, connection))
-            {
-                var reader = command.ExecuteReader();
-                if (reader != null && reader.Read())
+                using (var command = CreateCommand(sqlUpdate, connection, transaction))
                 {
-                    retId = Convert.ToInt64(reader[0]) - totalLock;
-                    reader.Dispose();
+                    int affected = command.ExecuteNonQuery();
+                    if (affected == 0)
+                        return affected;
                 }
+
+                using (var command = CreateCommand(sqlSelect, connection, transaction))
+                {
+                    var reader = command.ExecuteReader();
+                    if (reader != null && reader.Read())
+                    {
+                        retId = Convert.ToInt64(reader[0]) - totalLock;
+                        reader.Dispose();
+                    }
+                }
+
+                transaction.Commit();
             }
             return retId;
         }
