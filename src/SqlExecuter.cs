@@ -16,8 +16,7 @@ namespace Melradex.Shared.DataConnection
     public sealed class SqlExecuter : DataWorker, ISqlCommands, IDisposable
     {
         /// <summary>
-        /// Serializes commands on the one shared connection. Query and StreamQuery do not take it,
-        /// so they can run alongside a locked call.
+        /// Serializes commands on the one shared connection.
         /// </summary>
         private readonly object padLock = new object();
         private string _lastError = string.Empty;
@@ -99,11 +98,10 @@ namespace Melradex.Shared.DataConnection
         /// <param name="sql">The SQL.</param>
         public int InsertOrUpdate(string sql)
         {
-            // The command is built without the current Transaction, so it runs outside any
-            // transaction held on this worker.
+            // Runs in the transaction held on this worker, if any.
             lock (padLock)
             {
-                using (var updateCommand = database.CreateCommand(sql, Connection))
+                using (var updateCommand = database.CreateCommand(sql, Connection, Transaction))
                 {
                     return updateCommand.ExecuteNonQuery();
                 }
@@ -120,39 +118,42 @@ namespace Melradex.Shared.DataConnection
             // The result table is taken out of the DataSet before the DataSet is disposed, so the
             // caller receives a table with no owning DataSet. A query returning no result set
             // gives an empty DataTable, not null.
-            using (var dataSet = new DataSet())
+            lock (padLock)
             {
-                var queryTable = new DataTable();
-
-                using (var selectCommand = database.CreateCommand(sql, Connection))
+                using (var dataSet = new DataSet())
                 {
-                    // Sixty-second limit for this query only; other commands keep the provider
-                    // default.
-                    selectCommand.CommandTimeout = 60;
+                    var queryTable = new DataTable();
 
-                    IDataAdapter dataAdapter = database.CreateDataAdapter(selectCommand);
-
-                    // Enlists the command in the worker's open transaction when there is one,
-                    // since a provider may refuse a command on a connection with a pending
-                    // transaction.
-                    if (Transaction != null)
+                    using (var selectCommand = database.CreateCommand(sql, Connection))
                     {
-                        selectCommand.Transaction = Transaction;
+                        // Sixty-second limit for this query only; other commands keep the provider
+                        // default.
+                        selectCommand.CommandTimeout = 60;
+
+                        IDataAdapter dataAdapter = database.CreateDataAdapter(selectCommand);
+
+                        // Enlists the command in the worker's open transaction when there is one,
+                        // since a provider may refuse a command on a connection with a pending
+                        // transaction.
+                        if (Transaction != null)
+                        {
+                            selectCommand.Transaction = Transaction;
+                        }
+
+                        dataAdapter.Fill(dataSet);
+
+                        if (dataSet.Tables.Count > 0)
+                        {
+                            queryTable = dataSet.Tables[0];
+                            // Removing the table detaches it so it can be handed out and added to
+                            // another DataSet.
+                            dataSet.Tables.Remove(queryTable);
+                        }
+
                     }
 
-                    dataAdapter.Fill(dataSet);
-
-                    if (dataSet.Tables.Count > 0)
-                    {
-                        queryTable = dataSet.Tables[0];
-                        // Removing the table detaches it so it can be handed out and added to
-                        // another DataSet.
-                        dataSet.Tables.Remove(queryTable);
-                    }
-
+                    return queryTable;
                 }
-
-                return queryTable;
             }
         }
 
@@ -203,7 +204,7 @@ namespace Melradex.Shared.DataConnection
 
             lock (padLock)
             {
-                using (var selectCommand = database.CreateCommand(sql, Connection))
+                using (var selectCommand = database.CreateCommand(sql, Connection, Transaction))
                 {
                     returnValue = selectCommand.ExecuteScalar();
                 }
@@ -224,7 +225,7 @@ namespace Melradex.Shared.DataConnection
             lock (padLock)
             {
                 // Create parameters
-                using (var storedProcCommand = database.CreateStoredProcCommand(name.ToString(), Connection, parameters.Select(x => database.CreateParameter(x)).ToArray()))
+                using (var storedProcCommand = database.CreateStoredProcCommand(name.ToString(), Connection, Transaction, parameters.Select(x => database.CreateParameter(x)).ToArray()))
                 {
                     return storedProcCommand.ExecuteNonQuery();
                 }
@@ -424,9 +425,12 @@ namespace Melradex.Shared.DataConnection
             // The command is disposed before the reader is returned; the caller owns the reader
             // and must dispose it.
             DbDataReader sReader;
-            using (var selectCommand = database.CreateCommand(sql, Connection))
+            lock (padLock)
             {
-                sReader = selectCommand.ExecuteReader() as DbDataReader;
+                using (var selectCommand = database.CreateCommand(sql, Connection, Transaction))
+                {
+                    sReader = selectCommand.ExecuteReader() as DbDataReader;
+                }
             }
 
             return sReader;

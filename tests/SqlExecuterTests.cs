@@ -74,6 +74,26 @@ namespace Melradex.Shared.DataConnection.Tests
         }
 
         [Fact]
+        public void Commands_on_the_shared_connection_run_in_the_transaction_held_on_it()
+        {
+            SqlExecuter executer = TestDatabase.Connect();
+            // Disposing the transaction rolls it back.
+            using (executer.Transaction = executer.Connection.BeginTransaction())
+            {
+                executer.InsertOrUpdate("INSERT INTO PROJECT (PROJ_ID) VALUES (900)");
+                executer.CallSpUserName("alice", 900, true);
+                Assert.Equal(900L, Convert.ToInt64(executer.Scalar("SELECT PROJ_ID FROM USER_NAME_LOG JOIN PROJECT USING (PROJ_ID)")));
+                using (DbDataReader reader = executer.StreamQuery("SELECT PROJ_ID FROM PROJECT WHERE PROJ_ID = 900"))
+                {
+                    Assert.True(reader.Read());
+                }
+            }
+            executer.Transaction = null;
+
+            Assert.Empty(executer.Query("SELECT PROJ_ID FROM PROJECT WHERE PROJ_ID = 900").Rows);
+        }
+
+        [Fact]
         public void Query_on_a_given_connection_runs_inside_its_transaction()
         {
             SqlExecuter executer = TestDatabase.Connect();
