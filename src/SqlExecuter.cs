@@ -503,12 +503,11 @@ namespace Melradex.Shared.DataConnection
 
         #region private metods
         /// <summary>
-        /// Does nothing unless the main connection is open; the next-id connection is closed only
-        /// in that case too.
+        /// Closes and disposes the main connection, open or not, and the next-id connection.
         /// </summary>
         private void CloseConnection()
         {
-            if (Connection != null && Connection.State == ConnectionState.Open)
+            if (Connection != null)
             {
                 if (Transaction != null)
                 {

@@ -72,7 +72,7 @@ namespace Melradex.Shared.DataConnection
         /// </summary>
         public void CloseConnection()
         {
-            if (Connection != null && Connection.State == ConnectionState.Open)
+            if (Connection != null)
             {
                 if (Transaction != null)
                 {
@@ -226,8 +226,8 @@ namespace Melradex.Shared.DataConnection
         /// <param name="info">The information.</param>
         public void SetConnectionInfoAndConnect(ConnectionInfo info)
         {
-            // A closed but non-null connection is replaced without being disposed.
-            if (Connection != null && Connection.State == ConnectionState.Open)
+            // The old connection is closed and disposed, open or not.
+            if (Connection != null)
             {
                 Connection.Close();
                 Connection.Dispose();
