@@ -68,7 +68,7 @@ namespace Melradex.Shared.DataConnection
 
         /// <summary>
         /// Holds the message of the last failure from SetConnectionInfoAndConnect, which swallows
-        /// its exceptions; it is never reset to empty after a later success.
+        /// its exceptions; each call resets it to empty first.
         /// </summary>
         public string LastError
         {
@@ -313,6 +313,7 @@ namespace Melradex.Shared.DataConnection
         /// <param name="info">The information.</param>
         public void SetConnectionInfoAndConnect(ConnectionInfo info)
         {
+            _lastError = string.Empty;
             try
             {
                 // Reconnecting with the same ConnectionInfo reference keeps the current
@@ -443,8 +444,7 @@ namespace Melradex.Shared.DataConnection
         /// <param name="domainId"></param>
         public void CallSpUserName(string userName, long domainId, bool enableTriggers, IDbConnection tempconnection = null)
         {
-            // Every failure, including an unknown DBMS, is swallowed, so a failed call shows
-            // nothing to the caller.
+            // Every failure, including an unknown DBMS, is logged and not thrown.
             try
             {
                 if (String.IsNullOrEmpty(userName))
@@ -495,9 +495,9 @@ namespace Melradex.Shared.DataConnection
                 }
                 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                MELRADEXLogger.LogException("CallSpUserName failed", ex);
             }
         }
 

@@ -274,8 +274,8 @@ namespace Melradex.Shared.DataConnection.Providers
             string updateQuery = "SELECT USERENV ('SESSIONID') FROM DUAL";
 
             using (var cmd = CreateCommand(updateQuery, connection))
+            using (var reader = cmd.ExecuteReader())
             {
-                var reader = cmd.ExecuteReader();
                 if (reader != null)
                 {
                     if (reader.Read())
