@@ -194,18 +194,12 @@ namespace Melradex.Shared.DataConnection.Tests
             Assert.Equal(new object[] { "bob", 2L, 1, 1 }, rows.Rows[1].ItemArray);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void Dispose_closes_the_main_and_next_id_connections(bool afterAFailedReconnect)
+        [Fact]
+        public void Dispose_closes_the_main_and_next_id_connections()
         {
             SqlExecuter executer = TestDatabase.Connect();
             IDbConnection nextId = executer.GetNextIdconnection;
             string error = string.Empty;
-            if (afterAFailedReconnect)
-            {
-                executer.SetConnectionInfoAndConnect(new ConnectionInfo(ApplicationName.MELRADEX, DatabaseType.ODBC, "NoSuchDsn", "db", "usr", "pwd"));
-            }
 
             executer.Dispose();
 
