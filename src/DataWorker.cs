@@ -30,8 +30,7 @@ namespace Melradex.Shared.DataConnection
 			}
 			catch (Exception ex)
 			{
-				var msg = "";
-				MELRADEXLogger.LogException(msg, ex);
+				MELRADEXLogger.LogException("", ex);
 			}
 		}
 		/// <summary>
@@ -46,8 +45,7 @@ namespace Melradex.Shared.DataConnection
 			}
 			catch (Exception ex)
 			{
-				var msg = "";
-				MELRADEXLogger.LogException(msg, ex);
+				MELRADEXLogger.LogException("", ex);
 			}
 		}
 	}

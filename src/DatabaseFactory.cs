@@ -18,32 +18,16 @@ namespace Melradex.Shared.DataConnection
 				switch (connectionInfo.DBMS)
 				{
 					case DatabaseType.MSS:
-						dbWorker = new Lazy<Database>(() =>
-						{
-							Database tempDB = new MssDatabase();
-							return tempDB;
-						});
+						dbWorker = new Lazy<Database>(() => new MssDatabase());
 						break;
 					case DatabaseType.ODBC:
-						dbWorker = new Lazy<Database>(() =>
-						{
-							Database tempDB = new OdbcDatabase();
-							return tempDB;
-						});
+						dbWorker = new Lazy<Database>(() => new OdbcDatabase());
 						break;
 					case DatabaseType.ORA11:
-						dbWorker = new Lazy<Database>(() =>
-						{
-							Database tempDB = new OracleDatabase(ref connectionInfo);
-							return tempDB;
-						});
+						dbWorker = new Lazy<Database>(() => new OracleDatabase(ref connectionInfo));
 						break;
 					case DatabaseType.ORACLE:
-						dbWorker = new Lazy<Database>(() =>
-						{
-							Database tempDB = new OracleDatabase(ref connectionInfo);
-							return tempDB;
-						});
+						dbWorker = new Lazy<Database>(() => new OracleDatabase(ref connectionInfo));
 						break;
 					default:
 						throw new MelradexBaseException("Database connection info is not set");

@@ -44,7 +44,7 @@ namespace Melradex.Shared.DataConnection.Encryption
                         StringMatrix[i, y] = 32;
                 }
 
-                if (((double)InString.Length % 2) == 0)
+                if ((InString.Length % 2) == 0)
                 {
                     lastByte = (InString.Length / 2);
                 }
@@ -81,10 +81,10 @@ namespace Melradex.Shared.DataConnection.Encryption
 
                 for (Int32 i = a; i < 7 & curRow < 7; i++)
                 {
-                    StringMatrix[(int)curRow, i] = 32;
+                    StringMatrix[curRow, i] = 32;
                 }
 
-                for (Int32 i = (int)curRow; i < 7; i++)
+                for (Int32 i = curRow; i < 7; i++)
                 {
                     for (Int32 y = 0; y < 7; y++)
                         StringMatrix[i, y] = 32;

@@ -63,9 +63,9 @@ namespace Melradex.Shared.DataConnection.Providers
                     bulkCopy.ColumnMappings.Add(column.ColumnName, column.ColumnName.ToUpper());
                 }
 
-                using (var p = reader)
+                using (reader)
                 {
-                    bulkCopy.WriteToServer(p);
+                    bulkCopy.WriteToServer(reader);
                 }
             }
         }

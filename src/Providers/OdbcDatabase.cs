@@ -30,9 +30,9 @@ namespace Melradex.Shared.DataConnection.Providers
                         {
                             rowsRead = true;
                             StringBuilder sb = new StringBuilder();
-                            foreach (var col in table.Columns)
+                            foreach (DataColumn col in table.Columns)
                             {
-                                string c = ((DataColumn)(col)).ColumnName;
+                                string c = col.ColumnName;
                                 object val = reader[c];
 
                                 if (val != null)
@@ -110,9 +110,9 @@ namespace Melradex.Shared.DataConnection.Providers
                         sql.Append(tableName);
                         sql.Append(" ( ");
 
-                        foreach (var col in table.Columns)
+                        foreach (DataColumn col in table.Columns)
                         {
-                            string c = ((DataColumn)(col)).ColumnName;
+                            string c = col.ColumnName;
                             sql.Append(c);
                             sql.Append(" ,");
                         }
@@ -136,9 +136,9 @@ namespace Melradex.Shared.DataConnection.Providers
                     using (var command = (OdbcCommand)this.CreateCommand())
                     {
                         #region Build parameters
-                        foreach (var col in table.Columns)
+                        foreach (DataColumn col in table.Columns)
                         {
-                            string c = ((DataColumn)(col)).ColumnName;
+                            string c = col.ColumnName;
 
                             object val = reader[c];
                             var p0 = command.CreateParameter();
@@ -300,7 +300,7 @@ namespace Melradex.Shared.DataConnection.Providers
 
         public override long GetNextId(IDbConnection connection, ref string sErr)
         {
-            var retId = (long)0;
+            long retId = 0;
             var sqlSelect = "SELECT NEXT_ID FROM SEQ_NEXT_ID";
             var sqlUpdate = "update SEQ_NEXT_ID set NEXT_ID = (select NEXT_ID from SEQ_NEXT_ID)+1";
 
@@ -331,7 +331,7 @@ namespace Melradex.Shared.DataConnection.Providers
         }
         public override long GetNextId(IDbConnection connection, ref string sErr, int totalLock)
         {
-            var retId = (long)0;
+            long retId = 0;
             var sqlSelect = "SELECT NEXT_ID FROM SEQ_NEXT_ID";
             var sqlUpdate = "update SEQ_NEXT_ID set NEXT_ID = (select NEXT_ID from SEQ_NEXT_ID)+1 + " + totalLock.ToString();
 

@@ -62,8 +62,8 @@ namespace Melradex.Shared.DataConnection.Providers
                     bulkCopy.ColumnMappings.Add(col.ColumnName, col.ColumnName);
                 }
 
-                using (var sel = reader)
-                    bulkCopy.WriteToServer(sel);
+                using (reader)
+                    bulkCopy.WriteToServer(reader);
             }
         }
 
@@ -137,8 +137,7 @@ namespace Melradex.Shared.DataConnection.Providers
 
         public override IDataParameter CreateParameter(IParameter parameter)
         {
-            IDataParameter param = null;
-            param = new OracleParameter();
+            IDataParameter param = new OracleParameter();
             param.ParameterName = parameter.Name;
             param.Direction = parameter.Direction;
             param.Value = parameter.Value;
