@@ -400,10 +400,10 @@ namespace Melradex.Shared.DataConnection
                     {
                         ConnectionChanged();
                     }
-                    catch (Exception o)
+                    catch (Exception ex)
                     {
-                        _lastError = o.Message;
-                        MELRADEXLogger.LogException("Connection failed", o);
+                        _lastError = ex.Message;
+                        MELRADEXLogger.LogException("Connection failed", ex);
                     }
                 }
             }
@@ -501,7 +501,7 @@ namespace Melradex.Shared.DataConnection
             }
         }
 
-        #region private metods
+        #region private methods
         /// <summary>
         /// Closes and disposes the main connection, open or not, and the next-id connection.
         /// </summary>

@@ -191,7 +191,7 @@ namespace Melradex.Shared.DataConnection
             database.CreateLockCommand(entityName, attrValue, primaryKeyColumn, Connection, Transaction, connectionInfo);
 
             /** Update session info **/
-            string machinName = Environment.MachineName;
+            string machineName = Environment.MachineName;
             string userName = Environment.UserName;
             string user = connectionInfo.UserID;
             // UTC in the invariant culture, so the stamp reads the same on every client.
@@ -209,7 +209,7 @@ namespace Melradex.Shared.DataConnection
             strMessage.Append("#");
             strMessage.Append(userName);
             strMessage.Append("#");
-            strMessage.Append(machinName);
+            strMessage.Append(machineName);
             strMessage.Append("#");
             strMessage.Append(time);
             // Doubling single quotes keeps the values inside the SQL string literal.

@@ -300,16 +300,16 @@ namespace Melradex.Shared.DataConnection.Providers
 
         public override long GetSessionId(IDbConnection connection, IDbTransaction transaction, ref string sErr)
         {
-            long _NextID = 0;
+            long _sessionId = 0;
             string _query = "SELECT @@SPID";
 
             using (IDbCommand _command = CreateCommand(_query, connection, transaction))
             {
                 // @@SPID is the server's id for this session on the connection.
-                _NextID = Convert.ToInt64(_command.ExecuteScalar().ToString());
+                _sessionId = Convert.ToInt64(_command.ExecuteScalar().ToString());
             }
 
-            return _NextID;
+            return _sessionId;
         }
     }
 }

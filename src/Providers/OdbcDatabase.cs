@@ -52,22 +52,22 @@ namespace Melradex.Shared.DataConnection.Providers
                     }
                 }
 
-                var madsSB = new StringBuilder("LOAD TABLE " + tableName + " (");
+                var loadTableSql = new StringBuilder("LOAD TABLE " + tableName + " (");
 
                 foreach (DataColumn col in table.Columns)
                 {
-                    madsSB.Append(col.ColumnName);
-                    madsSB.Append(',');
+                    loadTableSql.Append(col.ColumnName);
+                    loadTableSql.Append(',');
                 }
-                madsSB = madsSB.Remove(madsSB.Length - 1, 1);
-                madsSB.Append(')');
+                loadTableSql = loadTableSql.Remove(loadTableSql.Length - 1, 1);
+                loadTableSql.Append(')');
 
                 var sqlQuery = string.Format(" FROM '{0}' DELIMITED BY '\\x09' QUOTES OFF CHECK CONSTRAINTS OFF COMPUTES OFF", path);
-                madsSB.Append(sqlQuery);
+                loadTableSql.Append(sqlQuery);
 
                 using (var command = (OdbcCommand)this.CreateCommand())
                 {
-                    command.CommandText = madsSB.ToString();
+                    command.CommandText = loadTableSql.ToString();
                     command.Connection = (OdbcConnection)connection;
                     command.CommandType = CommandType.Text;
 
@@ -79,7 +79,7 @@ namespace Melradex.Shared.DataConnection.Providers
             }
             catch (IOException) when (!rowsRead)
             {
-                InsertSelectBySelect(connection, table, tableName, reader);
+                InsertRowByRow(connection, table, tableName, reader);
             }
             catch (Exception ex)
             {
@@ -93,7 +93,7 @@ namespace Melradex.Shared.DataConnection.Providers
             }
         }
 
-        private void InsertSelectBySelect(IDbConnection connection, DataTable table, string tableName, IDataReader reader)
+        private void InsertRowByRow(IDbConnection connection, DataTable table, string tableName, IDataReader reader)
         {
             try
             {
@@ -141,15 +141,15 @@ namespace Melradex.Shared.DataConnection.Providers
                             string c = col.ColumnName;
 
                             object val = reader[c];
-                            var p0 = command.CreateParameter();
-                            p0.ParameterName = c;
-                            p0.Value = val;
+                            var parameter = command.CreateParameter();
+                            parameter.ParameterName = c;
+                            parameter.Value = val;
                             if (val is DateTime)
                             {
-                                p0.OdbcType = OdbcType.DateTime;
+                                parameter.OdbcType = OdbcType.DateTime;
                             }
 
-                            command.Parameters.Add(p0);
+                            command.Parameters.Add(parameter);
                         }
                         #endregion
 

@@ -270,9 +270,9 @@ namespace Melradex.Shared.DataConnection.Providers
         {
             long spid = 0;
 
-            string updateQuery = "SELECT USERENV ('SESSIONID') FROM DUAL";
+            string sessionQuery = "SELECT USERENV ('SESSIONID') FROM DUAL";
 
-            using (var cmd = CreateCommand(updateQuery, connection))
+            using (var cmd = CreateCommand(sessionQuery, connection))
             using (var reader = cmd.ExecuteReader())
             {
                 if (reader != null)
